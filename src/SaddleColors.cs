@@ -194,8 +194,8 @@ internal static class SaddleColors
         SkinnedMeshRenderer skin = tameable != null && tameable.m_saddle != null
             ? tameable.m_saddle.GetComponent<SkinnedMeshRenderer>()
             : null;
-        Mesh mesh = skin != null ? skin.sharedMesh : null;
-        if (mesh == null || !mesh.isReadable)
+        bool[] mask = skin != null ? GetReinMask(skin, width, height) : null;
+        if (mask == null)
         {
             // A failure is remembered, so the warning is logged once and the mesh is not checked
             // again.
@@ -203,6 +203,20 @@ internal static class SaddleColors
             TameableAnimalsPlugin.Log.LogWarning("Saddle colors: lox saddle mesh not readable, reins keep their colour.");
             return null;
         }
+
+        s_reinMask = mask;
+        s_reinMaskWidth = width;
+        s_reinMaskHeight = height;
+        return mask;
+    }
+
+    // The texture area of every saddle triangle that has a vertex not mainly weighted to the Mount
+    // bones; null when the mesh is missing or not readable.
+    internal static bool[] GetReinMask(SkinnedMeshRenderer skin, int width, int height)
+    {
+        Mesh mesh = skin.sharedMesh;
+        if (mesh == null || !mesh.isReadable)
+            return null;
 
         Transform[] bones = skin.bones;
         BoneWeight[] weights = mesh.boneWeights;
@@ -244,10 +258,6 @@ internal static class SaddleColors
             if (offMount[i0] || offMount[i1] || offMount[i2])
                 FillTriangle(mask, width, height, uvs[i0], uvs[i1], uvs[i2]);
         }
-
-        s_reinMask = mask;
-        s_reinMaskWidth = width;
-        s_reinMaskHeight = height;
         return mask;
     }
 

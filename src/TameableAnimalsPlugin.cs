@@ -111,7 +111,7 @@ namespace TameableAnimals
             ExtraCreatures = AnimalsConfig.Bind("0 - General", "ExtraCreatures", "",
                 "Comma-separated list of additional prefabs to make tameable. Bosses are not allowed. " +
                 "The full list of creatures that can be added is in " +
-                ModGuid + ".AvailableCreatures.txt (generated when entering a world). " +
+                FilePrefix + ".AvailableCreatures.txt (generated when entering a world). " +
                 "Creatures that are already tameable in vanilla are ignored.");
 
             // ---- Per-species config: each creature gets its own [Creature X] section in the Animals
