@@ -20,6 +20,8 @@ namespace TameableAnimals.Tests
     {
         internal static string Folder;
         internal static TameableAnimalsPlugin Plugin;
+        /// <summary>The GameObject of the plug-in that is loaded now (a reloaded copy after hot reload).</summary>
+        internal static GameObject PluginObject;
         internal static GameObject Main;
         internal static Terminal Terminal;
         internal static Player Player;
@@ -34,6 +36,7 @@ namespace TameableAnimals.Tests
             Paths.SetBepInExRoot(Folder);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "ixrizo.TameableAnimals.cfg"), OldConfig);
             Plugin = new GameObject("BepInEx_Manager").AddComponent<TameableAnimalsPlugin>();
+            PluginObject = Plugin.gameObject;
 
             Main = new GameObject("_GameMain");
             Main.SetActive(false);
