@@ -138,7 +138,8 @@ public class BaseAI : MonoBehaviour
             return true;
         }
         MoveTowards(point - transform.position, run);
-        m_moveLimit = distance - dist;
+        // A little past the stop distance, so the next frame finds the creature within it.
+        m_moveLimit = distance - dist + 0.01f;
         return false;
     }
 
