@@ -8,8 +8,9 @@ using Xunit;
 
 namespace TameableAnimals.Tests
 {
-    // Job 11: hot reload. It replaces the loaded plug-in, so it runs after the other tests.
-    public class ZyHotReloadTests : WorldTest
+    // Job 11: hot reload. It replaces the loaded plug-in, so it runs last, after the unload test
+    // (Harmony tells two copies of one file apart only while one of them is unpatched).
+    public class ZzHotReloadTests : WorldTest
     {
         private static Component Only(GameObject go, string typeName) =>
             Assert.Single(go.GetComponents<Component>(), c => c.GetType().Name == typeName);
@@ -20,7 +21,8 @@ namespace TameableAnimals.Tests
             GameObject deer = Spawn("Deer", new Vector3(200f, 0f, 0f));
             GameObject bowl = Spawn("TA_FeedBowlSmall", new Vector3(205f, 0f, 0f));
             GameObject lox = Spawn("Lox", new Vector3(210f, 0f, 0f));
-            UnityEngine.Object.DestroyImmediate(Host.PluginObject);
+            if (Host.PluginObject != null)
+                UnityEngine.Object.DestroyImmediate(Host.PluginObject);
 
             string path = typeof(TameableAnimalsPlugin).Assembly.Location;
             Assembly copy = new AssemblyLoadContext("TameableAnimals reload").LoadFromAssemblyPath(path);
@@ -45,7 +47,7 @@ namespace TameableAnimals.Tests
     }
 
     // Job 12: unload.
-    public class ZzUnloadTests : WorldTest
+    public class ZyUnloadTests : WorldTest
     {
         private static void OtherPostfix()
         {
@@ -56,7 +58,7 @@ namespace TameableAnimals.Tests
         {
             MethodInfo hoverText = AccessTools.Method(typeof(Tameable), nameof(Tameable.GetHoverText));
             Harmony other = new Harmony("test.other");
-            other.Patch(hoverText, postfix: new HarmonyMethod(typeof(ZzUnloadTests), nameof(OtherPostfix)));
+            other.Patch(hoverText, postfix: new HarmonyMethod(typeof(ZyUnloadTests), nameof(OtherPostfix)));
             try
             {
                 Assert.Contains(TameableAnimalsPlugin.ModGuid, Harmony.GetPatchInfo(hoverText).Owners);
