@@ -138,7 +138,8 @@ public class BaseAI : MonoBehaviour
             return true;
         }
         MoveTowards(point - transform.position, run);
-        m_moveLimit = distance - dist;
+        // A centimetre past the stop distance, so rounding cannot leave it just outside.
+        m_moveLimit = distance - dist + 0.01f;
         return false;
     }
 

@@ -142,6 +142,7 @@ public class Player : Humanoid
     public float m_teleportTimer;
     public Vector3 m_teleportTargetPos;
     public Quaternion m_teleportTargetRot = Quaternion.identity;
+    public HashSet<string> m_knownRecipes = new HashSet<string>();
 
     public override void Awake()
     {
@@ -217,6 +218,44 @@ public class Player : Humanoid
     }
 
     public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>The inventory holds every resource of the recipe for the quality level.</summary>
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel)
+    {
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+        {
+            if (requirement.m_resItem != null && m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) < requirement.GetAmount(qualityLevel))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>The enabled recipes of known items.</summary>
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        available.Clear();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe.m_enabled && recipe.m_item != null && m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name))
+            {
+                available.Add(recipe);
+            }
+        }
+    }
+
+    /// <summary>Learns the recipes whose resources the player carries.</summary>
+    public void UpdateKnownRecipesList()
+    {
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe.m_enabled && recipe.m_item != null && HaveRequirements(recipe, true, 1))
+            {
+                m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+            }
+        }
+    }
 
     public void FixedUpdate()
     {

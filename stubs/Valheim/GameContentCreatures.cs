@@ -25,7 +25,7 @@ public static partial class GameContent
         capsule.radius = Mathf.Min(body.x, lying ? body.y : body.z) * 0.5f;
         capsule.height = lying ? body.z : body.y;
         capsule.center = new Vector3(0f, body.y * 0.5f, 0f);
-        Character character = kind == Kind.Player ? go.AddComponent<Player>() : kind == Kind.Humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        Character character = kind == Kind.Player ? go.AddComponent<Player>() : kind == Kind.Animal ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
         character.m_name = kind == Kind.Player ? "Player" : "$enemy_" + name.ToLowerInvariant();
         character.m_faction = faction;
         character.m_health = health;
