@@ -118,18 +118,25 @@ namespace TameableAnimals.Tests
             }
         }
 
-        /// <summary>Teleports the player from A to B (distant or not) with the given animals around A;
-        /// returns those that landed by the player.</summary>
-        private static GameObject[] Travel(bool distant, params GameObject[] animals)
+        /// <summary>Teleports the player from A, after a moment there, to B (distant or not); returns B.</summary>
+        private static Vector3 Teleport(bool distant)
         {
             Host.Player.transform.position = P(0f, -500f);
-            for (int i = 0; i < animals.Length; i++)
-                animals[i].transform.position = P(4f + 4f * i, -500f);
             Host.Frames(0.2f);
             Vector3 destination = P(-400f, -500f);
             Assert.True(Host.Player.TeleportTo(destination, Quaternion.Euler(0f, 90f, 0f), distant));
             Host.Frames(2.1f);
             Assert.Equal(destination, Host.Player.transform.position);
+            return destination;
+        }
+
+        /// <summary>Teleports the player with the given animals around A; returns those that landed
+        /// by the player.</summary>
+        private static GameObject[] Travel(bool distant, params GameObject[] animals)
+        {
+            for (int i = 0; i < animals.Length; i++)
+                animals[i].transform.position = P(4f + 4f * i, -500f);
+            Vector3 destination = Teleport(distant);
             return animals.Where(a => Vector3.Distance(a.transform.position, destination) < 5f).ToArray();
         }
 
@@ -139,12 +146,7 @@ namespace TameableAnimals.Tests
             Set(TameableAnimalsPlugin.PortalTravelMaxAnimals, 2);
             float[] distances = { 13f, 5f, 25f, 9f };
             GameObject[] deer = distances.Select(x => Tamed("Deer", P(x, -500f), follow: true)).ToArray();
-            Host.Player.transform.position = P(0f, -500f);
-            Host.Frames(0.2f);
-            Vector3 destination = P(-400f, -500f);
-            Host.Player.TeleportTo(destination, Quaternion.Euler(0f, 90f, 0f), true);
-            Host.Frames(2.1f);
-            Assert.Equal(destination, Host.Player.transform.position);
+            Vector3 destination = Teleport(true);
             foreach (GameObject moved in deer.Where((d, i) => distances[i] < 10f))
             {
                 Vector3 offset = moved.transform.position - destination;

@@ -27,7 +27,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     /// <summary>
@@ -42,7 +41,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            Info = new PluginInfo { Metadata = metadata };
             Logger = new ManualLogSource(metadata != null ? metadata.Name : GetType().Name);
         }
     }
