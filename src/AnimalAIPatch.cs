@@ -21,13 +21,13 @@ namespace TameableAnimals
     internal static class AnimalAI_UpdateAI_Patch
     {
         /// <summary>
-        /// Any AnimalAI with a TameableAnimal has its whole update replaced, without the
-        /// UsesAnimalAI check used by the Tameable patches.
+        /// Any AnimalAI with a TameableAnimal that uses the animal AI has its whole update
+        /// replaced, by the same UsesAnimalAI check as the Tameable patches.
         /// </summary>
         private static bool Prefix(AnimalAI __instance, float dt, ref bool __result)
         {
             TameableAnimal animal = __instance.GetComponent<TameableAnimal>();
-            if (animal == null)
+            if (animal == null || !animal.UsesAnimalAI)
                 return true;
             __result = animal.UpdateAI(dt);
             return false;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -186,6 +187,32 @@ namespace TameableAnimals.Tests
             Assert.Same(bowl, FeedBowl.FindClosest(animal, 20f, new[] { "$item_carrot" }, out string food));
             Assert.Equal("$item_carrot", food);
             Assert.Null(FeedBowl.FindClosest(animal, 20f, new[] { "$item_turnip" }, out _));
+
+            // A bucket turned a quarter on z stands on its local x axis: that axis takes the rim
+            // height, and the band widens only the two others.
+            Transform bucket = GameContent.Get("Hildir_camp").GetComponentsInChildren<Transform>(true).First(t => t.name == "fi_vil_container_bucket01");
+            void Load(Quaternion rotation)
+            {
+                bucket.localRotation = rotation;
+                typeof(FeedBowlSetup).GetField("s_mesh", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                typeof(FeedBowlSetup).GetField("s_bandMeshTried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                FeedBowlSetup.LoadModel(GameContent.Locations);
+            }
+            Quaternion upright = bucket.localRotation;
+            try
+            {
+                Load(Quaternion.Euler(0f, 35f, 90f));
+                foreach (FeedBowlType type in FeedBowlSetup.Types)
+                    Assert.Equal(type.BaseRimHeight * Mathf.Sqrt(type.Scale.Value), type.RimHeight, 4);
+                Transform model = large.transform.Find("model"), band = large.transform.Find("band");
+                Vector3 Size(Transform part) => FeedBowlSetup.GetBounds(model.GetComponent<MeshFilter>().sharedMesh.bounds,
+                    Matrix4x4.TRS(Vector3.zero, part.localRotation, part.localScale)).size;
+                Near(Vector3.Scale(Size(model), new Vector3(1.04f, 1f, 1.04f)), Size(band));
+            }
+            finally
+            {
+                Load(upright);
+            }
         }
     }
 }

@@ -129,6 +129,12 @@ namespace TameableAnimals.Tests
             Host.Frames(6f);
             Assert.True(bjorn.GetComponent<Tameable>().IsTamed());
             Assert.Equal("Bear is now tame", MessageHud.s_lastMessage);
+
+            // A TameableAnimal that found no AnimalAI when it woke leaves the AI's update to the game.
+            GameObject late = new GameObject("late");
+            late.AddComponent<TameableAnimal>();
+            Assert.False(late.AddComponent<AnimalAI>().UpdateAI(0.05f));
+            Object.DestroyImmediate(late);
         }
     }
 }
