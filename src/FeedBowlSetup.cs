@@ -308,7 +308,6 @@ namespace TameableAnimals
                 Vector3 euler = (Quaternion.Inverse(holder.transform.rotation) * transform.rotation).eulerAngles;
                 s_sourceRotation = Quaternion.Euler(
                     Mathf.Round(euler.x / 90f) * 90f, 0f, Mathf.Round(euler.z / 90f) * 90f);
-                s_sourceUp = Abs(Quaternion.Inverse(s_sourceRotation) * Vector3.up);
                 // lossyScale can be negative for mirrored objects; the absolute value keeps bounds
                 // and scale math positive.
                 s_sourceScale = Abs(transform.lossyScale);
@@ -406,8 +405,8 @@ namespace TameableAnimals
             // Replaces the scale of the local axis that stands upright so the upright height equals
             // rimHeight exactly, independent of the source mesh's height; the 0.0001 floor avoids
             // dividing by zero on a flat mesh.
-            modelScale = Vector3.Scale(modelScale, Vector3.one - s_sourceUp) +
-                Vector3.Scale(s_sourceScale, s_sourceUp) * (rimHeight / Mathf.Max(0.0001f, upright.size.y));
+            modelScale = Vector3.Scale(modelScale, Vector3.one - SourceUp) +
+                Vector3.Scale(s_sourceScale, SourceUp) * (rimHeight / Mathf.Max(0.0001f, upright.size.y));
 
             Bounds scaled = GetBounds(s_mesh.bounds,
                 Matrix4x4.TRS(Vector3.zero, s_sourceRotation, modelScale));
@@ -703,7 +702,7 @@ namespace TameableAnimals
             {
                 // Widened 4% on the two local axes that lie flat so the band sits just outside the
                 // bowl wall instead of cutting through it.
-                Vector3 bandScale = Vector3.Scale(type.ModelScale, Vector3.one * 1.04f - s_sourceUp * 0.04f);
+                Vector3 bandScale = Vector3.Scale(type.ModelScale, Vector3.one * 1.04f - SourceUp * 0.04f);
                 Bounds bounds = GetBounds(s_mesh.bounds, Matrix4x4.TRS(Vector3.zero, s_sourceRotation, bandScale));
                 band.localPosition = new Vector3(-bounds.center.x, type.ModelPosition.y, -bounds.center.z);
                 band.localRotation = s_sourceRotation;
@@ -997,7 +996,7 @@ namespace TameableAnimals
         private static Quaternion s_sourceRotation = Quaternion.identity;
         private static Vector3 s_sourceScale = Vector3.one;
         // The local axis that s_sourceRotation turns upright: 1 on that axis, 0 on the others.
-        private static Vector3 s_sourceUp = Vector3.up;
+        private static Vector3 SourceUp => Abs(Quaternion.Inverse(s_sourceRotation) * Vector3.up);
         // Fractions of the bowl height / inner radius where its floor and inner wall
         // are in the mesh. Fixed fallbacks until the mesh is readable and measured.
         private static float s_floorFraction = 0.30f;

@@ -18,6 +18,7 @@ namespace TameableAnimals.Tests
             return item;
         }
 
+        private static Transform Bucket => GameContent.Get("Hildir_camp").GetComponentsInChildren<Transform>(true).First(t => t.name == "fi_vil_container_bucket01");
         private static Inventory Contents(GameObject bowl) => bowl.GetComponent<Container>().GetInventory();
         private static void Near(Vector3 a, Vector3 b) => Assert.True((a - b).magnitude < 0.001f, a + " != " + b);
 
@@ -31,7 +32,7 @@ namespace TameableAnimals.Tests
             scene.Awake();
             scene.m_instances = live;
             List<GameObject> pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
-            Transform bucket = GameContent.Get("Hildir_camp").GetComponentsInChildren<Transform>(true).First(t => t.name == "fi_vil_container_bucket01");
+            Transform bucket = Bucket;
             foreach ((string name, string token, int slots, var recipe, var scale) in new[] {
                 ("TA_FeedBowlSmall", "$ta_piece_feedbowl_small", 1, TameableAnimalsPlugin.SmallBowlRecipe, TameableAnimalsPlugin.SmallBowlScale),
                 ("TA_FeedBowl", "$ta_piece_feedbowl_large", 3, TameableAnimalsPlugin.LargeBowlRecipe, TameableAnimalsPlugin.LargeBowlScale) })
@@ -190,7 +191,7 @@ namespace TameableAnimals.Tests
 
             // A bucket turned a quarter on z stands on its local x axis: that axis takes the rim
             // height, and the band widens only the two others.
-            Transform bucket = GameContent.Get("Hildir_camp").GetComponentsInChildren<Transform>(true).First(t => t.name == "fi_vil_container_bucket01");
+            Transform bucket = Bucket;
             void Load(Quaternion rotation)
             {
                 bucket.localRotation = rotation;
