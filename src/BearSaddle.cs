@@ -155,17 +155,17 @@ namespace TameableAnimals
                 requirements.Add(new Piece.Requirement { m_resItem = resource, m_amount = amount, m_amountPerLevel = 0, m_recover = true });
             }
 
-            Recipe recipe2 = ScriptableObject.CreateInstance<Recipe>();
-            recipe2.name = "Recipe_SaddleBjorn";
-            recipe2.m_item = item;
-            recipe2.m_amount = 1;
-            recipe2.m_craftingStation = station;
-            recipe2.m_repairStation = station;
+            Recipe saddleRecipe = ScriptableObject.CreateInstance<Recipe>();
+            saddleRecipe.name = "Recipe_SaddleBjorn";
+            saddleRecipe.m_item = item;
+            saddleRecipe.m_amount = 1;
+            saddleRecipe.m_craftingStation = station;
+            saddleRecipe.m_repairStation = station;
             // The level is clamped so a configured 0 or negative value still requires a level 1
             // station.
-            recipe2.m_minStationLevel = Mathf.Max(1, TameableAnimalsPlugin.BearSaddleStationLevel.Value);
-            recipe2.m_resources = requirements.ToArray();
-            db.m_recipes.Add(recipe2);
+            saddleRecipe.m_minStationLevel = Mathf.Max(1, TameableAnimalsPlugin.BearSaddleStationLevel.Value);
+            saddleRecipe.m_resources = requirements.ToArray();
+            db.m_recipes.Add(saddleRecipe);
         }
 
         // Called once the creature prefab list exists: capture a lox saddle, build the saddle item and

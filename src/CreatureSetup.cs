@@ -178,9 +178,9 @@ internal static class CreatureSetup
 
         // A MonsterAI creature is only accepted when it is also Humanoid; other creatures need
         // AnimalAI.
-        bool companionsCompatible = prefab.GetComponent<AnimalAI>() != null ||
-                                    (prefab.GetComponent<MonsterAI>() != null && character is Humanoid);
-        return companionsCompatible ? CreatureKind.Compatible : CreatureKind.Ignored;
+        bool aiCompatible = prefab.GetComponent<AnimalAI>() != null ||
+                            (prefab.GetComponent<MonsterAI>() != null && character is Humanoid);
+        return aiCompatible ? CreatureKind.Compatible : CreatureKind.Ignored;
     }
 
     private static bool IsCandidate(GameObject prefab, HashSet<string> extra)

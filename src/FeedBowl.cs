@@ -510,14 +510,14 @@ public class FeedBowl : MonoBehaviour
         List<Slot> slots = new List<Slot>();
         // The fixed seed gives every client the same layout.
         System.Random random = new System.Random(7);
-        float food = type.ItemSize;
+        float itemSize = type.ItemSize;
         for (int level = 0; level < 5; level++)
         {
-            float detail = 1f - 0.18f * level;
-            float maxDistance = Mathf.Max(0f, type.InnerRadius * detail - food * 0.3f);
+            float widthFactor = 1f - 0.18f * level;
+            float maxDistance = Mathf.Max(0f, type.InnerRadius * widthFactor - itemSize * 0.3f);
             // The count is about 1.4 pieces per piece-sized square of the level's disc area, and
             // at least 1 even when the radius shrinks to 0.
-            int count = Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * maxDistance * maxDistance / (food * food) * 1.4f));
+            int count = Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * maxDistance * maxDistance / (itemSize * itemSize) * 1.4f));
             for (int i = 0; i < count; i++)
             {
                 // The square root spreads pieces evenly over the area. Together with the golden
@@ -528,7 +528,7 @@ public class FeedBowl : MonoBehaviour
 
                 slots.Add(new Slot
                 {
-                    Position = new Vector3(Mathf.Cos(angle) * distance, type.FloorHeight + level * food * 0.38f + t * t * food * 0.15f, Mathf.Sin(angle) * distance),
+                    Position = new Vector3(Mathf.Cos(angle) * distance, type.FloorHeight + level * itemSize * 0.38f + t * t * itemSize * 0.15f, Mathf.Sin(angle) * distance),
                     Yaw = (float)random.NextDouble() * 360f,
                     Tilt = new Vector2(((float)random.NextDouble() * 2 - 1) * (level == 0 ? 8f : 22f), ((float)random.NextDouble() * 2 - 1) * (level == 0 ? 8f : 22f)),
                 });

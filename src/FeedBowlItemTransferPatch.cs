@@ -104,14 +104,14 @@ namespace TameableAnimals
                 foreach (ItemDrop template in ai.m_consumeItems)
                     if (template != null)
                         wanted.Add(template.m_itemData.m_shared.m_name);
-                FeedBowl bowl = FeedBowl.FindClosest(ai.transform.position, ai.m_consumeSearchRange, wanted, out string fooName);
-                FeedBowl.DebugSearch(ai.gameObject, true, wanted, bowl, fooName, bowl != null && !ai.HavePath(bowl.GetApproachPoint(ai.transform.position)) ? "no path" : "");
+                FeedBowl bowl = FeedBowl.FindClosest(ai.transform.position, ai.m_consumeSearchRange, wanted, out string foodName);
+                FeedBowl.DebugSearch(ai.gameObject, true, wanted, bowl, foodName, bowl != null && !ai.HavePath(bowl.GetApproachPoint(ai.transform.position)) ? "no path" : "");
                 // A bowl the creature cannot path to is not targeted, so it does not stand trying
                 // to walk into an unreachable spot.
                 if (bowl != null && ai.HavePath(bowl.GetApproachPoint(ai.transform.position)))
                 {
                     state.Bowl = bowl;
-                    state.Food = fooName;
+                    state.Food = foodName;
                 }
             }
 

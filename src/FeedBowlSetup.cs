@@ -251,9 +251,9 @@ namespace TameableAnimals
 
         private static void AddToHammer(List<GameObject> prefabs, GameObject bowl)
         {
-            GameObject hammerHolder = prefabs.Find(p => p != null && p.name == "Hammer");
-            PieceTable pieces = hammerHolder
-                ? hammerHolder.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces
+            GameObject hammer = prefabs.Find(p => p != null && p.name == "Hammer");
+            PieceTable pieces = hammer
+                ? hammer.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces
                 : null;
             if (pieces == null)
             {
@@ -356,7 +356,7 @@ namespace TameableAnimals
 
             // Inner wall: the smallest distance from the axis between a point above
             // the floor and a point below the rim.
-            float innerDiameter = float.MaxValue;
+            float innerRadius = float.MaxValue;
             foreach (Vector3 vertex in vertices)
             {
                 Vector3 p = upright.MultiplyPoint3x4(vertex) - bounds.center;
@@ -365,7 +365,7 @@ namespace TameableAnimals
                 // minimum in.
                 if (p.y > floor + height * 0.15f && p.y < bounds.extents.y - height * 0.10f)
                 {
-                    innerDiameter = Mathf.Min(innerDiameter, new Vector2(p.x, p.z).magnitude);
+                    innerRadius = Mathf.Min(innerRadius, new Vector2(p.x, p.z).magnitude);
                 }
             }
 
@@ -379,9 +379,9 @@ namespace TameableAnimals
             }
             // Values under 30% of the radius are treated as bad readings and the old fraction is
             // kept.
-            if (innerDiameter < float.MaxValue && innerDiameter > radius * 0.3f)
+            if (innerRadius < float.MaxValue && innerRadius > radius * 0.3f)
             {
-                s_innerRadiusFraction = Mathf.Clamp01(innerDiameter / radius);
+                s_innerRadiusFraction = Mathf.Clamp01(innerRadius / radius);
             }
             s_measured = true;
         }

@@ -15,22 +15,22 @@ internal static class IconRenderer
         // The subject is moved high up, away from scene geometry. The render only uses the chosen
         // layer in any case.
         subject.transform.position = new Vector3(0, 5000, 0);
-        Bounds unitBounds = new Bounds();
-        bool unitHasBounds = false;
+        Bounds subjectBounds = new Bounds();
+        bool hasBounds = false;
         // Inactive renderers are left out of both the layer change and the bounds.
         foreach (Renderer renderer in subject.GetComponentsInChildren<Renderer>(false))
         {
             renderer.gameObject.layer = layer;
-            if (unitHasBounds) unitBounds.Encapsulate(renderer.bounds);
+            if (hasBounds) subjectBounds.Encapsulate(renderer.bounds);
             else
             {
-                unitBounds = renderer.bounds;
-                unitHasBounds = true;
+                subjectBounds = renderer.bounds;
+                hasBounds = true;
             }
         }
         // This return comes before the try block, so no camera, light or temporary texture has
         // been made yet.
-        if (!unitHasBounds) return null;
+        if (!hasBounds) return null;
 
         GameObject cameraObject = new("TA_IconCamera");
         GameObject keyLightObject = new("TA_IconLight");
@@ -57,10 +57,10 @@ internal static class IconRenderer
             for (int corner = 0; corner < 8; corner++)
             {
                 Vector3 point = new Vector3(
-                    (corner & 1) == 0 ? unitBounds.min.x : unitBounds.max.x,
-                    (corner & 2) == 0 ? unitBounds.min.y : unitBounds.max.y,
-                    (corner & 4) == 0 ? unitBounds.min.z : unitBounds.max.z);
-                corners[corner] = toView * (point - unitBounds.center);
+                    (corner & 1) == 0 ? subjectBounds.min.x : subjectBounds.max.x,
+                    (corner & 2) == 0 ? subjectBounds.min.y : subjectBounds.max.y,
+                    (corner & 4) == 0 ? subjectBounds.min.z : subjectBounds.max.z);
+                corners[corner] = toView * (point - subjectBounds.center);
                 minX = Mathf.Min(minX, corners[corner].x); maxX = Mathf.Max(maxX, corners[corner].x);
                 minY = Mathf.Min(minY, corners[corner].y); maxY = Mathf.Max(maxY, corners[corner].y);
             }
@@ -80,12 +80,12 @@ internal static class IconRenderer
                     Mathf.Abs(corner.x - center.x) / halfHeight - corner.z,
                     Mathf.Abs(corner.y - center.y) / halfHeight - corner.z);
             }
-            float reach = unitBounds.extents.magnitude;
+            float reach = subjectBounds.extents.magnitude;
             // The clip planes reach 1.5 bounding radii on either side of the camera distance.
             camera.nearClipPlane = Mathf.Max(0.01f, cornerDepth - reach * 1.5f);
             camera.farClipPlane = cornerDepth + reach * 1.5f;
             camera.transform.rotation = view;
-            camera.transform.position = unitBounds.center + view * (center + new Vector3(0, 0, -cornerDepth));
+            camera.transform.position = subjectBounds.center + view * (center + new Vector3(0, 0, -cornerDepth));
 
             AddLight(keyLightObject, layer, Quaternion.Euler(50f, -30f, 0), 1.1f);
             AddLight(fillLightObject, layer, camera.transform.rotation, 0.5f);

@@ -367,8 +367,8 @@ internal static class SaddleColors
             new Vector4(cx + 0.038f * scale, cy + 0.140f * scale, 0.038f * scale, 0.048f * scale),
             new Vector4(cx + 0.105f * scale, cy + 0.095f * scale, 0.038f * scale, 0.045f * scale)
         };
-        Color pawCream = new Color(0.97f, 0.92f, 0.82f, 1.0f);
-        Color outline = new Color(0.20f, 0.12f, 0.07f, 1.0f);
+        Color borderColor = new Color(0.97f, 0.92f, 0.82f, 1.0f);
+        Color pawColor = new Color(0.20f, 0.12f, 0.07f, 1.0f);
         float outlineWidth = Mathf.Max(1.5f, 0.022f * scale);
 
         for (int row = 0; row < h; ++row)
@@ -384,10 +384,9 @@ internal static class SaddleColors
                 }
                 int index = row * w + col;
                 // The inner ellipses are filled with the dark colour and the ring grown by
-                // outlineWidth gets the cream, so the border is cream even though the variable is
-                // named outline.
-                if (dPaw <= 1f) pixels[index] = outline;
-                else if (dBox <= 1f) pixels[index] = pawCream;
+                // outlineWidth gets the cream border.
+                if (dPaw <= 1f) pixels[index] = pawColor;
+                else if (dBox <= 1f) pixels[index] = borderColor;
             }
     }
 

@@ -320,7 +320,7 @@ namespace TameableAnimals
             {
                 return null;
             }
-            ItemDrop closestPiece = null;
+            ItemDrop closestItem = null;
             float closestDistance = range;
             foreach (ItemDrop itemDrop in ItemDrop.s_instances)
             {
@@ -330,10 +330,10 @@ namespace TameableAnimals
                 if (distance > closestDistance) { continue; }
                 ZNetView netView = itemDrop.GetComponent<ZNetView>();
                 if (netView == null || netView.IsValid() == false) { continue; }
-                closestPiece = itemDrop;
+                closestItem = itemDrop;
                 closestDistance = distance;
             }
-            return closestPiece;
+            return closestItem;
         }
 
         // Every food prefab the species' config lists, resolved to item shared names and cached per species.
@@ -440,8 +440,8 @@ namespace TameableAnimals
         // Toggles between following the commanding player and staying put.
         internal void Command(ZDOID characterID, bool message)
         {
-            Player closestPlayer = m_tameable.GetPlayer(characterID);
-            if (closestPlayer == null)
+            Player player = m_tameable.GetPlayer(characterID);
+            if (player == null)
             {
                 return;
             }
@@ -457,20 +457,20 @@ namespace TameableAnimals
                 }
                 if (message)
                 {
-                    closestPlayer.Message(MessageHud.MessageType.Center, m_tameable.GetHoverName() + " $hud_tamestay");
+                    player.Message(MessageHud.MessageType.Center, m_tameable.GetHoverName() + " $hud_tamestay");
                 }
             }
             else
             {
                 m_animalAI.ResetPatrolPoint();
-                m_follow = closestPlayer.gameObject;
+                m_follow = player.gameObject;
                 if (m_nview.IsOwner())
                 {
-                    m_nview.GetZDO().Set(ZDOVars.s_follow, closestPlayer.GetPlayerName());
+                    m_nview.GetZDO().Set(ZDOVars.s_follow, player.GetPlayerName());
                 }
                 if (message)
                 {
-                    closestPlayer.Message(MessageHud.MessageType.Center, m_tameable.GetHoverName() + " $hud_tamefollow");
+                    player.Message(MessageHud.MessageType.Center, m_tameable.GetHoverName() + " $hud_tamefollow");
                 }
             }
 
