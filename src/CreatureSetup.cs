@@ -217,7 +217,7 @@ internal static class CreatureSetup
         report.AppendLine("== Other compatible creatures (add to ExtraCreatures) ==");
         available.ForEach(n => report.AppendLine(n));
 
-        string file = Path.Combine(BepInEx.Paths.ConfigPath, "TameableAnimals.ixrizo.AvailableCreatures.txt");
+        string file = Path.Combine(BepInEx.Paths.ConfigPath, TameableAnimalsPlugin.FilePrefix + ".AvailableCreatures.txt");
         // A failed write only costs the report; setup has already finished.
         try
         {
@@ -403,7 +403,6 @@ internal static class CreatureSetup
         // White leaves colors unchanged, so the shared materials are kept.
         if (tint == Color.white) return;
 
-        string suffix = BabySuffix;
         Dictionary<Material, Material> copies = new Dictionary<Material, Material>();
         foreach (Renderer renderer in baby.GetComponentsInChildren<Renderer>(true))
         {
@@ -418,7 +417,7 @@ internal static class CreatureSetup
                 if (!copies.TryGetValue(material, out Material clone))
                 {
                     clone = new Material(material);
-                    clone.name = material.name + suffix;
+                    clone.name = material.name + BabySuffix;
                     foreach (string property in s_colorProperties)
                     {
                         if (clone.HasProperty(property)) clone.SetColor(property, clone.GetColor(property) * tint);

@@ -889,7 +889,7 @@ namespace TameableAnimals
                 // Foliage children of the food are hidden in the render.
                 foreach (Transform child in foodRoot.GetComponentsInChildren<Transform>(true))
                 {
-                    if (child.name.StartsWith("foliage_", StringComparison.Ordinal))
+                    if (child.name.StartsWith(FeedBowl.FoliagePrefix, StringComparison.Ordinal))
                     {
                         child.gameObject.SetActive(false);
                     }

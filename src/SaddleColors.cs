@@ -48,9 +48,9 @@ internal static class SaddleColors
 
     private static readonly Dictionary<string, Spec> s_specs = new Dictionary<string, Spec>
     {
-        ["SaddleLox"] = new Spec { Hue = 0.0f, HueTolerance = 0.035f, MinSaturation = 0.40f, MinValue = 0.50f, OriginalColor = 1, Reins = true },
+        ["SaddleLox"] = new Spec { Hue = 0.0f, HueTolerance = 0.035f, MinSaturation = 0.40f, MinValue = 0.50f, OriginalColor = Red, Reins = true },
         ["SaddleBjorn"] = new Spec { Hue = 0.0f, HueTolerance = 0.035f, MinSaturation = 0.40f, MinValue = 0.50f, OriginalColor = -1, BaseColor = new Color(0.42f, 0.27f, 0.15f), PawBadge = true },
-        ["SaddleMoose"] = new Spec { Hue = 0.56f, HueTolerance = 0.080f, MinSaturation = 0.25f, MinValue = 0.00f, OriginalColor = 0, Reins = true },
+        ["SaddleMoose"] = new Spec { Hue = 0.56f, HueTolerance = 0.080f, MinSaturation = 0.25f, MinValue = 0.00f, OriginalColor = Blue, Reins = true },
         ["SaddleAsksvin"] = new Spec { Hue = 0.52f, HueTolerance = 0.07f, MinSaturation = 0.25f, MinValue = 0.00f, OriginalColor = -1, Reins = true }
     };
 

@@ -191,7 +191,7 @@ namespace TameableAnimals
                 return false;
             }
             // Other animals are never threats, even when IsEnemy reports them as enemies.
-            if ((other.GetBaseAI() is AnimalAI) != false)
+            if (other.GetBaseAI() is AnimalAI)
             {
                 return false;
             }
@@ -373,9 +373,9 @@ namespace TameableAnimals
         internal static string GetSpeciesName(GameObject go)
         {
             string name = Utils.GetPrefabName(go);
-            if (name.EndsWith("_TA_Baby"))
+            if (name.EndsWith(CreatureSetup.BabySuffix))
             {
-                name = name.Substring(0, name.Length - "_TA_Baby".Length);
+                name = name.Substring(0, name.Length - CreatureSetup.BabySuffix.Length);
             }
             return name;
         }
@@ -412,7 +412,7 @@ namespace TameableAnimals
                 m_animalAI.SetAlerted(false);
                 m_tameable.m_tamedEffect.Create(transform.position, transform.rotation);
                 Player closestPlayer = Player.GetClosestPlayer(transform.position, 30f);
-                if ((bool)closestPlayer)
+                if (closestPlayer)
                 {
                     closestPlayer.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone");
                 }
@@ -445,7 +445,7 @@ namespace TameableAnimals
             {
                 return;
             }
-            if ((bool)m_follow)
+            if (m_follow)
             {
                 m_follow = null;
                 m_animalAI.SetPatrolPoint();
